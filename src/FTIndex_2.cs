@@ -88,7 +88,7 @@ namespace rentadex.ft_index
 
                 // Creates a new index only when none exists in the folder, so existing entries
                 // survive reopening.
-                w.indexWriter = new IndexWriter(w.indexDirectory, new SPXMLAnalyzer(this), !IndexReader.IndexExists(w.indexDirectory), IndexWriter.MaxFieldLength.UNLIMITED);
+                w.indexWriter = new IndexWriter(w.indexDirectory, new SPXMLAnalyzer(), !IndexReader.IndexExists(w.indexDirectory), IndexWriter.MaxFieldLength.UNLIMITED);
                 if (keepWriter)
                 {
                     activeWriters.Add(storagePath, w);
