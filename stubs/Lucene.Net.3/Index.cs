@@ -17,7 +17,10 @@ namespace Lucene.Net.Index {
 		}
 	}
 
-	/// <summary>With create a new index is started, else the writer appends; Dispose commits and closes.</summary>
+	/// <summary>
+	/// With create a new index is started, else the writer appends; Dispose commits and closes. A new
+	/// index gets its own "created" mark, as each new index had its own version in 3.0.
+	/// </summary>
 	public sealed class IndexWriter : IDisposable {
 
 		public enum MaxFieldLength { UNLIMITED }
@@ -28,6 +31,7 @@ namespace Lucene.Net.Index {
 			var config = new L48Index.IndexWriterConfig(L48::Lucene.Net.Util.LuceneVersion.LUCENE_48, analyzer.L48);
 			config.OpenMode = create ? L48Index.OpenMode.CREATE : L48Index.OpenMode.APPEND;
 			writer = new L48Index.IndexWriter(directory.L48, config);
+			if (create) writer.SetCommitData(new Dictionary<string, string> { { "created", Guid.NewGuid().ToString() } });
 		}
 
 		public void SetRAMBufferSizeMB(double mb) {
@@ -77,14 +81,23 @@ namespace Lucene.Net.Index {
 			return L48Index.MultiFields.GetMergedFieldInfos(L48).Select(info => info.Name).ToList();
 		}
 
+		/// <summary>False when the index has changed or has been made anew since this reader opened.</summary>
 		public bool IsCurrent() {
-			return L48.IsCurrent();
+			var latest = new L48Index.SegmentInfos();
+			latest.Read(L48.Directory);
+			return L48.IsCurrent() && Created(latest.UserData) == Created(L48.IndexCommit.UserData);
 		}
 
-		/// <summary>This reader when nothing changed, else a new reader; this one stays open.</summary>
+		private static string Created(IDictionary<string, string> commitData) {
+			return commitData.TryGetValue("created", out var created) ? created : null;
+		}
+
+		/// <summary>
+		/// This reader when nothing changed, else a new reader; this one stays open. The new reader
+		/// shares no segment with this one, as an index made anew reuses the segment names.
+		/// </summary>
 		public IndexReader Reopen() {
-			var reader = L48Index.DirectoryReader.OpenIfChanged(L48);
-			return reader == null ? this : new IndexReader(reader);
+			return IsCurrent() ? this : new IndexReader(L48Index.DirectoryReader.Open(L48.Directory));
 		}
 
 		public void Dispose() {
