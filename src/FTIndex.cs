@@ -278,7 +278,7 @@ namespace rentadex.ft_index {
 								if (i == 1) {
 									dictDoc.Add(new Field("t", cells[i], Field.Store.NO, Field.Index.NOT_ANALYZED));
 								} else {
-									dictDoc.Add(new Field("f" + i.ToString(), cells[i], Field.Store.NO, Field.Index.ANALYZED));
+									dictDoc.Add(new Field("f" + i.ToString(), cells[i], Field.Store.YES, Field.Index.ANALYZED));
 								}
 							}
 							// Keyed by line number. The "id" field is never added to the document
@@ -362,8 +362,8 @@ namespace rentadex.ft_index {
 
 		/// <summary>
 		/// Indexes or removes one record keyed by its id text. Tags are stripped from the body
-		/// first. Entries written here carry no objectID field, which FTIndexQuery reads back from
-		/// each hit.
+		/// first. The id is also stored as the objectID that FTIndexQuery reads back from each
+		/// hit.
 		/// </summary>
 		public bool FTIndexUpdateEntry(long id, string doc_body, bool delete) {
 
@@ -373,6 +373,7 @@ namespace rentadex.ft_index {
 
 				var doc = new Document();
 				doc.Add(new Field("id", id.ToString(), Field.Store.NO, Field.Index.NOT_ANALYZED));
+				doc.Add(new Field("objectID", id.ToString(), Field.Store.YES, Field.Index.NOT_ANALYZED));
 				if (!delete) {
 					doc.Add(new Field("Doc", FTPrepareDoc(doc_body), Field.Store.NO, Field.Index.ANALYZED));
 					doc.Add(new Field("Created", DateTime.Now.Ticks.ToString(), Field.Store.NO, Field.Index.ANALYZED));
@@ -410,7 +411,7 @@ namespace rentadex.ft_index {
 
 			var doc = new Document();
 			doc.Add(new Field("id", docID.ToString(), Field.Store.NO, Field.Index.NOT_ANALYZED));
-			doc.Add(new Field("objectID", objectID.ToString(), Field.Store.NO, Field.Index.NOT_ANALYZED));
+			doc.Add(new Field("objectID", objectID.ToString(), Field.Store.YES, Field.Index.NOT_ANALYZED));
 			doc.Add(new Field("Doc", body, Field.Store.NO, Field.Index.ANALYZED));
 			doc.Add(new Field("Created", DateTime.Now.Ticks.ToString(), Field.Store.NO, Field.Index.ANALYZED));
 
@@ -493,8 +494,9 @@ namespace rentadex.ft_index {
 
 				DirectoryInfo dinfo;
 
-				using (Directory _dir = GetSharedFTDirectory(ft_container, ft_table, out dinfo))
-				using (var searcher = GetIndexSearcher(table, _dir)) {
+				// The Directory stays open: the cached reader that GetIndexSearcher opens on it uses it.
+				Directory _dir = GetSharedFTDirectory(ft_container, ft_table, out dinfo);
+				using (var searcher = GetIndexSearcher(ft_table, _dir)) {
 
 					var qp = new QueryParser(Version.LUCENE_30, "Doc", new SPXMLAnalyzer());
 					Query q = qp.Parse(search);
@@ -573,12 +575,11 @@ namespace rentadex.ft_index {
 					var sdocs = searcher.Search(q, null, MaxDocs).ScoreDocs;
 
 					if (sdocs.Length > 0) {
-						// Hits without objectID, such as those written by FTIndexUpdateEntry, make
-						// Int64.Parse throw, and the query then returns null.
+						// Every entry stores its objectID; the parts of one object give it once.
 						return sdocs.Select((sdoc) => Int64.Parse(searcher.Doc(sdoc.Doc).Get("objectID"))).Distinct().ToArray();
 					} 
 
-				} // using (Directory _dir = GetSharedFTDirectory(ft_container, ft_table, out dinfo))
+				} // using (var searcher = GetIndexSearcher(ft_table, _dir))
 
 			} catch (Exception ex) {
 				if (logx != null) {
