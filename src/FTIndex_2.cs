@@ -242,8 +242,7 @@ namespace rentadex.ft_index
 
         /// <summary>
         /// Reverse lookup: from a base word to the list of all its forms, base word first. The
-        /// forms come from field "m", which the dictionary build does not store, so this yields
-        /// null unless stored elsewhere.
+        /// forms come from the stored field "m" of the dictionary build.
         /// </summary>
         public string[] GetWordAllModForms(string word)
         {

@@ -67,8 +67,8 @@ namespace rentadex.ft_index
                             mods += " " + parts[i];
                         }
                         doc.Add(new Field("w", parts[0], Field.Store.YES, Field.Index.NOT_ANALYZED, Field.TermVector.NO));
-                        // Forms are analyzed but not stored; only "w" can be read back from a hit.
-                        doc.Add(new Field("m", mods, Field.Store.NO, Field.Index.ANALYZED, Field.TermVector.NO));
+                        // Forms are analyzed and stored, so both "w" and "m" can be read back from a hit.
+                        doc.Add(new Field("m", mods, Field.Store.YES, Field.Index.ANALYZED, Field.TermVector.NO));
                         indexWriter.UpdateDocument(new Term("id", docID.ToString()), doc);
                         docID++;
                         s = strReader.ReadLine();
