@@ -24,9 +24,11 @@ namespace rentadex.ft_index
         public void BuildDictionary(string lang, string dict_file, string destDirPath)
         {
             DirectoryInfo destDir = new DirectoryInfo(destDirPath);
-            Directory dict_directory = FSDirectory.Open(destDir);
-            string dict_data = File.ReadAllText(dict_file);
-            ParseDictData(lang, dict_data, dict_directory, destDir);
+            using (Directory dict_directory = FSDirectory.Open(destDir))
+            {
+                string dict_data = File.ReadAllText(dict_file);
+                ParseDictData(lang, dict_data, dict_directory, destDir);
+            }
         }
         
         void ParseDictData(string lang,string dict_data, Directory dict_directory, DirectoryInfo dict_catalog)
@@ -51,9 +53,8 @@ namespace rentadex.ft_index
                     {
                         string[] parts = s.Split('\t');
                         string mods = "";
-                        // A line with no tab throws IndexOutOfRangeException here and aborts the
-                        // whole build.
-                        string def_part = parts[1];
+                        // A line with no tab, a blank one too, has no code and only its base word.
+                        string def_part = parts.Length > 1 ? parts[1] : "";
                         Document doc = new Document();
                         // The base word itself is one of its searchable forms, so looking up "dom"
                         // finds the line for "dom".

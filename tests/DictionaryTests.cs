@@ -7,7 +7,7 @@ namespace rentadex.ft_index.Tests {
 		private FTIndex_2 Build(string lang) {
 			Directory.CreateDirectory(dir);
 			string dictFile = Path.Combine(dir, "forms.txt");
-			File.WriteAllText(dictFile, "run\tverb\truns\tran\nсиний\t2\tсинего\tсиней\tсинему\nдом\t1\tдома\tдомой\n");
+			File.WriteAllText(dictFile, "run\tverb\truns\tran\nсиний\t2\tсинего\tсиней\tсинему\nдом\t1\tдома\tдомой\n\nлес\n");
 			string dictDir = Path.Combine(dir, "dict-" + lang);
 			new FTIndex_3().BuildDictionary(lang, dictFile, dictDir);
 			var index = new FTIndex_2();
@@ -21,6 +21,7 @@ namespace rentadex.ft_index.Tests {
 			var ru = Build("ru");
 			Assert.Null(ru.GetWordBaseForms("синей"));
 			Assert.Equal(new[] { "дом" }, ru.GetWordBaseForms("домой"));
+			Assert.Equal(new[] { "лес" }, ru.GetWordBaseForms("лес"));
 			Assert.Equal(new[] { "синий" }, Build("en").GetWordBaseForms("синей"));
 		}
 
