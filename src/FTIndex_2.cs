@@ -59,6 +59,15 @@ namespace rentadex.ft_index
                     w.indexDirectory = null;
                 }
             }
+            lock (activeReaders)
+                foreach (var key in activeReaders.Keys.ToList())
+                    RemoveReader(key, activeReaders[key]);
+            foreach (var d in langDicts.Values)
+            {
+                d.indexReader.Dispose();
+                d.indexDirectory.Dispose();
+            }
+            langDicts.Clear();
         }
         public void AddDictionary(string lang, string dictDirPath)
         {
@@ -184,6 +193,10 @@ namespace rentadex.ft_index
             {
                 throw ex;
             }
+            finally
+            {
+                r.indexDirectory.Dispose();
+            }
 
             return resArr;
         }
@@ -251,7 +264,7 @@ namespace rentadex.ft_index
                 using (IndexSearcher indexSearcher = new IndexSearcher(d.indexReader))
                 {
                     Query queryPhrase = new QueryParser(Version.LUCENE_30, "w", new SPXMLAnalyzer())
-                        .Parse(word);
+                        .Parse(QueryParser.Escape(word));
                     ScoreDoc[] hits = indexSearcher.Search(queryPhrase, null, 1).ScoreDocs;
                     if (hits.Length == 0)
                         continue;
@@ -275,9 +288,8 @@ namespace rentadex.ft_index
 
         internal Directory ObtainStorageIndexDirectory(string storagePath)
         {
-            // An empty storagePath is not combined with the base path and resolves against the
-            // current directory.
-            string indexDirPath = storagePath != "" ? Path.Combine(baseDirPath, storagePath) : storagePath;
+            // An empty storagePath stands for the base path itself.
+            string indexDirPath = storagePath != "" ? Path.Combine(baseDirPath, storagePath) : baseDirPath;
             DirectoryInfo indexDirInfo = new DirectoryInfo(indexDirPath);
             if (!indexDirInfo.Exists)
                 indexDirInfo.Create();
@@ -298,7 +310,7 @@ namespace rentadex.ft_index
         /// </summary>
         internal Directory GetStorageIndexDirectory(string storagePath)
         {
-            string indexDirPath = storagePath != "" ? Path.Combine(baseDirPath, storagePath) : storagePath;
+            string indexDirPath = storagePath != "" ? Path.Combine(baseDirPath, storagePath) : baseDirPath;
             DirectoryInfo indexDirInfo = new DirectoryInfo(indexDirPath);
             if (!indexDirInfo.Exists)
                 return null;
