@@ -136,6 +136,14 @@ namespace rentadex.ft_index {
 					logx.log(logging.ErrModes.System, string.Format("Terminate Exception:{0}", ex.Message));
 				}
 				try {
+					if (gIndexReader != null) {
+						gIndexReader.Dispose();
+						gIndexReader = null;
+					}
+				} catch (Exception ex) {
+					logx.log(logging.ErrModes.System, string.Format("Terminate Exception:{0}", ex.Message));
+				}
+				try {
 					if (logx != null) {
 						logx.Dispose();
 						logx = null;
@@ -209,6 +217,7 @@ namespace rentadex.ft_index {
 
 					if (	! dict_catalog.Exists  ||  dict_catalog.EnumerateFiles().FirstOrDefault() == null	) {
 						logx.log(logging.ErrModes.Inform, string.Format("FTIndex Dictionary: {0} not found.", lang));
+						dict_directory.Dispose();
 						ret = false;
 						return ret;
 					}
@@ -218,6 +227,8 @@ namespace rentadex.ft_index {
 
 				if (ret) {
 					dicts[lang] = dict_directory;
+				} else {
+					dict_directory.Dispose();
 				}
 
 				logx.log(logging.ErrModes.Inform, string.Format("FTIndex Dictionary Added: {0}.", lang));
@@ -354,6 +365,10 @@ namespace rentadex.ft_index {
 					logx.logsys(ex);
 					logx.logstack(ex);
 				}
+				if (directory != null) {
+					directory.Dispose();
+					directory = null;
+				}
 				ret = false;
 			}
 
@@ -451,8 +466,14 @@ namespace rentadex.ft_index {
 				ret = false;
 			}
 
-			if (gIndexReader != null) {
-				gIndexReader = gIndexReader.Reopen();
+			lock (gLock) {
+				if (gIndexReader != null) {
+					var reopened = gIndexReader.Reopen();
+					if (reopened != gIndexReader) {
+						gIndexReader.Dispose();
+						gIndexReader = reopened;
+					}
+				}
 			}
 
 			return ret;
@@ -461,22 +482,33 @@ namespace rentadex.ft_index {
 
 		private IndexReader gIndexReader = null;
 		private string gTable = "";
+		private readonly object gLock = new object();
 
 		/// <summary>
 		/// Caches one reader for the most recent table. A table switch reopens from the given
-		/// directory, and a stale reader is refreshed.
+		/// directory, and a stale reader is refreshed; the replaced reader is closed once its last
+		/// user has released it. The caller holds a reference on the returned searcher's reader and
+		/// releases it with DecRef.
 		/// </summary>
 		public IndexSearcher GetIndexSearcher(string table, Directory directory) {
 
-			if (gTable != table || gIndexReader == null) {
-				gIndexReader = IndexReader.Open(directory, true);
-				gTable = table;
-			} else {
-				if (!gIndexReader.IsCurrent()) {
-					gIndexReader = gIndexReader.Reopen();
+			lock (gLock) {
+				if (gTable != table || gIndexReader == null) {
+					if (gIndexReader != null) {
+						gIndexReader.Dispose();
+					}
+					gIndexReader = IndexReader.Open(directory, true);
+					gTable = table;
+				} else {
+					if (!gIndexReader.IsCurrent()) {
+						var stale = gIndexReader;
+						gIndexReader = gIndexReader.Reopen();
+						stale.Dispose();
+					}
 				}
+				gIndexReader.IncRef();
+				return new IndexSearcher(gIndexReader);
 			}
-			return new IndexSearcher(gIndexReader);
 		}
 
 		/// <summary>
@@ -490,6 +522,8 @@ namespace rentadex.ft_index {
 			ft_container = prefix + "-ft-idx";
 			ft_table = schema + "-" + table + "-ft-idx";
 
+			IndexReader reader = null;
+
 			try {
 
 				DirectoryInfo dinfo;
@@ -497,6 +531,8 @@ namespace rentadex.ft_index {
 				// The Directory stays open: the cached reader that GetIndexSearcher opens on it uses it.
 				Directory _dir = GetSharedFTDirectory(ft_container, ft_table, out dinfo);
 				using (var searcher = GetIndexSearcher(ft_table, _dir)) {
+
+					reader = searcher.IndexReader;
 
 					var qp = new QueryParser(Version.LUCENE_30, "Doc", new SPXMLAnalyzer());
 					Query q = qp.Parse(search);
@@ -539,9 +575,9 @@ namespace rentadex.ft_index {
 
 								using (var dict_searcher = new IndexSearcher(dict.Value)) {
 
-									// Parsing the raw term text can throw on query syntax
-									// characters, and that exception aborts the whole search.
-									Query q_2 = new MultiFieldQueryParser(Version.LUCENE_30, allFields, new SPXMLAnalyzer()).Parse(qterm.Text);
+									// Escaping keeps query syntax characters in the term text from
+									// being parsed as operators.
+									Query q_2 = new MultiFieldQueryParser(Version.LUCENE_30, allFields, new SPXMLAnalyzer()).Parse(QueryParser.Escape(qterm.Text));
 
 									var dict_sdocs = dict_searcher.Search(q_2, null, MaxDocs).ScoreDocs;
 
@@ -560,7 +596,7 @@ namespace rentadex.ft_index {
 											}	// foreach (var fld in ddoc.GetFields()) {
 										}	// foreach (var ddoc in dict_sdocs.Select((sdoc) => dict_searcher.Doc(sdoc.Doc)).ToArray()) {
 										if (altQueryList.Count > 0) {
-											q = q.Combine(altQueryList.ToArray());
+											q = q.Combine(altQueryList.Prepend(q).ToArray());
 										}
 									}	// if (dict_sdocs.Length > 0) {
 
@@ -586,6 +622,10 @@ namespace rentadex.ft_index {
 					logx.log(logging.ErrModes.System, string.Format("Unable to FTIndexQuery. Schema: {0}, Table: {1}, Search Pattern: {2}, Exception:{3}", schema, table, search, ex.Message));
 					logx.logsys(ex);
 					logx.logstack(ex);
+				}
+			} finally {
+				if (reader != null) {
+					reader.DecRef();
 				}
 			}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace rentadex.ft_index.Tests {
@@ -64,6 +65,7 @@ namespace rentadex.ft_index.Tests {
 			Index(index, "s2", true, 3, "apples");
 			Assert.Equal(new long[] { 3 }, index.FTIndexQuery("s2", "t", "apples", 10, "", false));
 			Assert.Equal(new long[] { 1, 2 }, Sorted(index.FTIndexQuery("s1", "t", "apples", 10, "", false)));
+			Parallel.For(0, 1000, i => Assert.Equal(i % 2 == 0 ? 2 : 1, index.FTIndexQuery(i % 2 == 0 ? "s1" : "s2", "t", "apples", 10, "", false).Length));
 
 			Index(index, "s1", true, 4, "plums");
 			Assert.Null(index.FTIndexQuery("s1", "t", "apples", 10, "", false));
@@ -114,6 +116,7 @@ namespace rentadex.ft_index.Tests {
 			Assert.Null(index.FTIndexQuery("s", "t", "ran", 10, "fr", true));
 			Assert.Equal(new long[] { 1 }, index.FTIndexQuery("s", "t", "ran", 10, "en", true));
 			Assert.Equal(new long[] { 1 }, index.FTIndexQuery("s", "t", "ran", 10, "", true));
+			Assert.Equal(new long[] { 1, 2 }, Sorted(index.FTIndexQuery("s", "t", "ran walked", 10, "en", true)));
 
 			File.WriteAllText(dictFile, "walk\tverb\twalks\twalked\n");
 			File.SetLastWriteTimeUtc(dictFile, stamp);

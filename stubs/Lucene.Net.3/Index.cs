@@ -100,6 +100,15 @@ namespace Lucene.Net.Index {
 			return IsCurrent() ? this : new IndexReader(L48Index.DirectoryReader.Open(L48.Directory));
 		}
 
+		public void IncRef() {
+			L48.IncRef();
+		}
+
+		/// <summary>Drops one reference; the reader closes when Dispose and every IncRef have been matched.</summary>
+		public void DecRef() {
+			L48.DecRef();
+		}
+
 		public void Dispose() {
 			L48.Dispose();
 		}
