@@ -64,8 +64,8 @@ namespace rentadex.ft_index {
 
 			try {
 				string logdir = Path.Combine(AppDir, "Logs");
-				Assembly executingAssembly = Assembly.GetCallingAssembly();
-				FileInfo fi = new FileInfo(executingAssembly.Location);
+				Assembly callingAssembly = Assembly.GetCallingAssembly();
+				FileInfo fi = new FileInfo(callingAssembly.Location);
 				DateTime lastModified = fi.LastWriteTime;
 
 				string email = "";
@@ -75,7 +75,7 @@ namespace rentadex.ft_index {
 					logging.OutputModes.File,
 					logdir,	email, subject,
 					logging.WorkModes.Normal,
-					executingAssembly.GetName().Version, lastModified
+					callingAssembly.GetName().Version, lastModified
 				);
 
 				logx.log(logging.ErrModes.Inform, string.Format("Initializing FTIndex Module..."));
@@ -577,9 +577,9 @@ namespace rentadex.ft_index {
 
 									// Escaping keeps query syntax characters in the term text from
 									// being parsed as operators.
-									Query q_2 = new MultiFieldQueryParser(Version.LUCENE_30, allFields, new SPXMLAnalyzer()).Parse(QueryParser.Escape(qterm.Text));
+									Query dictQuery = new MultiFieldQueryParser(Version.LUCENE_30, allFields, new SPXMLAnalyzer()).Parse(QueryParser.Escape(qterm.Text));
 
-									var dict_sdocs = dict_searcher.Search(q_2, null, MaxDocs).ScoreDocs;
+									var dict_sdocs = dict_searcher.Search(dictQuery, null, MaxDocs).ScoreDocs;
 
 									if (dict_sdocs.Length > 0) {
 										var altQueryList = new List<Query>();
@@ -589,9 +589,9 @@ namespace rentadex.ft_index {
 												// skipped. Parsing with qp makes the variants target
 												// the "Doc" field.
 												if (fld.Name.StartsWith("f")) {
-													var sss = ddoc.Get(fld.Name);
-													Query q_3 = qp.Parse(sss);
-													altQueryList.Add(q_3);
+													var variantText = ddoc.Get(fld.Name);
+													Query variantQuery = qp.Parse(variantText);
+													altQueryList.Add(variantQuery);
 												}
 											}	// foreach (var fld in ddoc.GetFields()) {
 										}	// foreach (var ddoc in dict_sdocs.Select((sdoc) => dict_searcher.Doc(sdoc.Doc)).ToArray()) {
