@@ -646,16 +646,12 @@ namespace rentadex.ft_index {
 				catalogDir.Create();
 			}
 
-			Directory d = Lucene.Net.Store.FSDirectory.Open(dir);
-
-			return d;
+			return Lucene.Net.Store.FSDirectory.Open(dir);
 		}
 
 		internal string GetSharedFTDirectoryPath(string ft_container) {
 
-			DirectoryInfo dir = null;
-
-			dir = new DirectoryInfo(Path.Combine(ft_index_dir, ft_container));
+			DirectoryInfo dir = new DirectoryInfo(Path.Combine(ft_index_dir, ft_container));
 			if (!dir.Exists) {
 				dir.Create();
 			}

@@ -7,7 +7,6 @@ using Lucene.Net.Store;
 using Lucene.Net.Analysis;
 using Lucene.Net.Documents;
 using Lucene.Net.Analysis.Standard;
-using System.Reflection;
 using Lucene.Net.Util;
 using Lucene.Net.Search;
 using Lucene.Net.QueryParsers;
@@ -31,17 +30,9 @@ namespace rentadex.ft_index
         bool keepCurWriter = false;
 
         StorageReaders activeReaders = new StorageReaders();
-        
-        Dictionary<string, Directory> dicts = new Dictionary<string, Directory>();
 
         public void Init(string AppDir, string baseDirPath)
         {
-            string logDir = Path.Combine(AppDir, "Logs");
-
-            // The calling assembly's time and logDir are computed but never stored.
-            FileInfo exeFI = new FileInfo(Assembly.GetCallingAssembly().Location);
-            DateTime lastMod = exeFI.LastWriteTime;
-
             this.baseDirPath = baseDirPath;
         }
         public void Terminate()
@@ -233,8 +224,6 @@ namespace rentadex.ft_index
                     if (hits.Length == 0)
                         continue;
 
-                    var collocationList = new List<Query>();
-
                     Document[] docs = hits.Select(sdoc => indexSearcher.Doc(sdoc.Doc)).ToArray();
 
                     List<string> lst = new List<string>();
@@ -268,8 +257,6 @@ namespace rentadex.ft_index
                     ScoreDoc[] hits = indexSearcher.Search(queryPhrase, null, 1).ScoreDocs;
                     if (hits.Length == 0)
                         continue;
-
-                    var collocationList = new List<Query>();
 
                     Document[] docs = hits.Select(sdoc => indexSearcher.Doc(sdoc.Doc)).ToArray();
                     foreach (Document doc in docs)
