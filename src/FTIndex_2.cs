@@ -353,8 +353,7 @@ namespace rentadex.ft_index
         }
         internal void CleanUpReaders(string excptStoragePath)
         {
-            // 100,000,000 ticks of 100 ns is 10 seconds.
-            long outdatedTime = DateTime.Now.Ticks - 100000000;
+            long outdatedTime = DateTime.Now.Ticks - 10 * TimeSpan.TicksPerSecond;
             foreach (var key in activeReaders.Keys.ToList())
             {
                 // The storage being obtained is skipped so it is not closed just before reuse.

@@ -127,9 +127,9 @@ namespace rentadex.ft_index {
 		private static bool IsInflectableWord(string str) {
 
 			for (var i = 0; i < str.Length; i++) {
-				// 1072 to 1103 is lowercase Cyrillic а through я. ё and mixed-script words are not
-				// stemmed. This filter runs after LowerCaseFilter.
-				if (str[i]<1072 || str[i]>1103) {
+				// Only lowercase Cyrillic а through я; ё and mixed-script words are not stemmed.
+				// This filter runs after LowerCaseFilter.
+				if (str[i]<'а' || str[i]>'я') {
 					return false;
 				}
 			}
